@@ -8,9 +8,6 @@ namespace CRM_Generic_Rollup_Solution.Plugins
 
     public class RollupPlugin : IPlugin
     {
-        protected Entity preImageEntity = null;
-        protected Entity postImageEntity = null;
-        protected Entity targetEntity = null;
         private readonly string preImageAlias = "PreImage";
         private readonly string postImageAlias = "PostImage";
 
@@ -34,17 +31,18 @@ namespace CRM_Generic_Rollup_Solution.Plugins
             IPluginExecutionContext context = localContext.PluginExecutionContext;
 
             // The images must be registered under the aliases "PreImage" and "PostImage". When an
-            // image is absent, the field is null, and the Create and Delete branches skip the
-            // setting.
-            preImageEntity = (context.PreEntityImages != null
+            // image is absent, its variable is null, and the Create and Delete branches skip the
+            // setting. They are kept in this run's variables, as one plug-in instance serves
+            // several runs at the same time.
+            Entity preImageEntity = (context.PreEntityImages != null
                 && context.PreEntityImages.Contains(preImageAlias)) ? context.PreEntityImages[preImageAlias] : null;
 
-            postImageEntity = (context.PostEntityImages != null
+            Entity postImageEntity = (context.PostEntityImages != null
               && context.PostEntityImages.Contains(postImageAlias)) ? context.PostEntityImages[postImageAlias] : null;
 
             // Target is kept only when it is an Entity. When it is any other type, targetEntity
             // stays null and the Update branch does nothing.
-            targetEntity = (context.InputParameters != null
+            Entity targetEntity = (context.InputParameters != null
                  && context.InputParameters.Contains("Target")
                  && context.InputParameters["Target"] is Entity) ?
                  (Entity)context.InputParameters["Target"] : null;
@@ -56,7 +54,7 @@ namespace CRM_Generic_Rollup_Solution.Plugins
             {
                 // The settings run in the order the query returns them. Each one issues its own
                 // query and its own Update against the parent.
-                CallAggregate(localContext, setting);
+                CallAggregate(localContext, setting, preImageEntity, postImageEntity, targetEntity);
             }
         }
 
@@ -101,7 +99,11 @@ namespace CRM_Generic_Rollup_Solution.Plugins
         /// </summary>
         /// <param name="localContext"></param>
         /// <param name="rollupSetting"></param>
-        private void CallAggregate(LocalPluginContext localContext, RollupSettings rollupSetting)
+        /// <param name="preImageEntity"></param>
+        /// <param name="postImageEntity"></param>
+        /// <param name="targetEntity"></param>
+        private void CallAggregate(LocalPluginContext localContext, RollupSettings rollupSetting,
+            Entity preImageEntity, Entity postImageEntity, Entity targetEntity)
         {
             // aggregate calculation base on orginal message name (Create,Update,Delete)
             // we will make check to are refference on entity is to Config Entity 
@@ -221,9 +223,9 @@ namespace CRM_Generic_Rollup_Solution.Plugins
                                 );
             }
 
-            // This query runs under the same user as the Update below, so it sees only the
-            // children that this user can read.
-            EntityCollection ec = localContext.OrganizationService.RetrieveMultiple(new FetchExpression(fetchQuery));
+            // This query runs as SYSTEM, so it sees every child of the parent, and not only the
+            // children that the user who runs the Update below can read.
+            EntityCollection ec = localContext.SystemOrganizationService.RetrieveMultiple(new FetchExpression(fetchQuery));
 
             // update target enitity
             var updateEntity = new Entity(rollupSetting.ParentEntity.LogicalName);
@@ -259,6 +261,8 @@ namespace CRM_Generic_Rollup_Solution.Plugins
             internal IServiceProvider ServiceProvider { get; private set; }
 
             internal IOrganizationService OrganizationService { get; private set; }
+
+            internal IOrganizationService SystemOrganizationService { get; private set; }
 
             internal IPluginExecutionContext PluginExecutionContext { get; private set; }
 
@@ -298,6 +302,9 @@ namespace CRM_Generic_Rollup_Solution.Plugins
                 // Use the factory to generate the Organization Service.
                 this.OrganizationService = factory.CreateOrganizationService(
                     this.PluginExecutionContext.UserId);
+
+                // A null user id gives a service that runs as SYSTEM.
+                this.SystemOrganizationService = factory.CreateOrganizationService(null);
             }
 
             /// <summary>

@@ -12,14 +12,17 @@ namespace CRM_Generic_Rollup_Solution.Stubs
     {
         private readonly IPluginExecutionContext context;
         private readonly IOrganizationService service;
+        private readonly IOrganizationService systemService;
 
         /// <summary>
-        /// Serves the given context, and the given service to every user.
+        /// Serves the given context, the given service to every user, and the system service, by
+        /// default the same, to SYSTEM, which can read every row.
         /// </summary>
-        public ServiceProvider(IPluginExecutionContext context, IOrganizationService service)
+        public ServiceProvider(IPluginExecutionContext context, IOrganizationService service, IOrganizationService systemService = null)
         {
             this.context = context;
             this.service = service;
+            this.systemService = systemService ?? service;
         }
 
         /// <summary>
@@ -35,11 +38,11 @@ namespace CRM_Generic_Rollup_Solution.Stubs
         }
 
         /// <summary>
-        /// Gives the in-memory organization service.
+        /// Gives the system service for a null user id, which stands for SYSTEM, else the service.
         /// </summary>
         public IOrganizationService CreateOrganizationService(Guid? userId)
         {
-            return service;
+            return userId == null ? systemService : service;
         }
     }
 }

@@ -1,6 +1,8 @@
 namespace CRM_Generic_Rollup_Solution.Tests
 {
     using System;
+    using System.Reflection;
+    using System.Threading.Tasks;
     using CRM_Generic_Rollup_Solution.Plugins;
     using CRM_Generic_Rollup_Solution.Stubs;
     using Microsoft.Xrm.Sdk;
@@ -54,6 +56,45 @@ namespace CRM_Generic_Rollup_Solution.Tests
 
             Assert.Equal(10m, Total(a));
             Assert.Equal(5m, Total(b));
+        }
+
+        [Fact]
+        public void Update_OfLookup_KeepsItsImagesWhileTheSameInstanceRunsForAnotherRecord()
+        {
+            Configure(500000001, "selroria_totalamount");
+            EntityReference a = Parent("account");
+            EntityReference b = Parent("account");
+            EntityReference c = Parent("account");
+            Guid five = Child(a, 5m);
+            Guid ten = Child(c, 10m);
+            var plugin = new RollupPlugin();
+            var meanwhile = new ServiceProvider(Context("Create", ten, Retrieve(ten), null, Retrieve(ten)), service);
+            Entity target = Change(five, "selroria_accountid", b, out Entity preImage);
+            IOrganizationService interrupted = Interrupted.Around(service, () => Task.Run(() => plugin.Execute(meanwhile)).Wait());
+
+            plugin.Execute(new ServiceProvider(Context("Update", five, target, preImage, Retrieve(five)), interrupted));
+
+            Assert.Null(Total(a));
+            Assert.Equal(5m, Total(b));
+            Assert.Equal(10m, Total(c));
+        }
+
+        [Fact]
+        public void Create_AlsoCountsChildrenTheUserCannotRead()
+        {
+            var everything = new OrganizationService();
+            Configure(500000001, "selroria_totalamount");
+            EntityReference parent = Parent("account");
+            Guid five = Child(parent, 5m);
+            everything.Create(Retrieve(five));
+            var hidden = new Entity("selroria_payment");
+            hidden["selroria_accountid"] = parent;
+            hidden["selroria_amount"] = 10m;
+            everything.Create(hidden);
+
+            new RollupPlugin().Execute(new ServiceProvider(Context("Create", five, Retrieve(five), null, Retrieve(five)), service, everything));
+
+            Assert.Equal(15m, Total(parent));
         }
 
         [Fact]
@@ -184,6 +225,11 @@ namespace CRM_Generic_Rollup_Solution.Tests
 
         private void Fire(string message, Guid id, object target, Entity preImage, Entity postImage)
         {
+            new RollupPlugin().Execute(new ServiceProvider(Context(message, id, target, preImage, postImage), service));
+        }
+
+        private static PluginExecutionContext Context(string message, Guid id, object target, Entity preImage, Entity postImage)
+        {
             var context = new PluginExecutionContext { MessageName = message, PrimaryEntityName = "selroria_payment", PrimaryEntityId = id };
             context.InputParameters["Target"] = target;
             if (preImage != null)
@@ -194,12 +240,41 @@ namespace CRM_Generic_Rollup_Solution.Tests
             {
                 context.PostEntityImages["PostImage"] = postImage;
             }
-            new RollupPlugin().Execute(new ServiceProvider(context, service));
+            return context;
         }
 
         private object Total(EntityReference parent)
         {
             return service.Retrieve(parent.LogicalName, parent.Id, new ColumnSet(true)).GetAttributeValue<object>("selroria_totalamount");
+        }
+    }
+
+    /// <summary>
+    /// Organization service that runs an action once, before its first Update, and then passes
+    /// every call on to the service it wraps.
+    /// </summary>
+    public class Interrupted : DispatchProxy
+    {
+        private IOrganizationService service;
+        private Action meanwhile;
+
+        public static IOrganizationService Around(IOrganizationService service, Action meanwhile)
+        {
+            IOrganizationService proxy = Create<IOrganizationService, Interrupted>();
+            ((Interrupted)(object)proxy).service = service;
+            ((Interrupted)(object)proxy).meanwhile = meanwhile;
+            return proxy;
+        }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            Action run = method.Name == "Update" ? meanwhile : null;
+            if (run != null)
+            {
+                meanwhile = null;
+                run();
+            }
+            return method.Invoke(service, args);
         }
     }
 }
