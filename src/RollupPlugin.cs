@@ -110,7 +110,8 @@ namespace CRM_Generic_Rollup_Solution.Plugins
 
             if (string.Compare(localContext.PluginExecutionContext.MessageName, "Create", true) == 0)
             {
-                if (postImageEntity != null && postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute) != null)
+                if (postImageEntity != null && postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute) != null
+                    && string.Compare(postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute).LogicalName, rollupSetting.ParentEntity.LogicalName, true) == 0)
                 {
                     // ParentEntity is one EntityReference per setting, created with Guid.Empty.
                     // Its Id is overwritten before every calculation, so each CalculateAggregate
@@ -145,7 +146,8 @@ namespace CRM_Generic_Rollup_Solution.Plugins
                         CalculateAggregate(localContext, rollupSetting);
                     }
                 }
-                else if (targetEntity != null && targetEntity.Contains(rollupSetting.ChildEntityAttribute) && postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute) != null)
+                else if (targetEntity != null && targetEntity.Contains(rollupSetting.ChildEntityAttribute) && postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute) != null
+                    && string.Compare(postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute).LogicalName, rollupSetting.ParentEntity.LogicalName, true) == 0)
                 {
                     rollupSetting.ParentEntity.Id = postImageEntity.GetAttributeValue<EntityReference>(rollupSetting.LookupAttribute).Id;
                     CalculateAggregate(localContext, rollupSetting);

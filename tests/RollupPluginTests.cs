@@ -147,13 +147,15 @@ namespace CRM_Generic_Rollup_Solution.Tests
         }
 
         [Fact]
-        public void UpdateAndDelete_SkipLookupToAnotherEntity()
+        public void CreateUpdateAndDelete_SkipLookupToAnotherEntity()
         {
             Configure(500000001, "selroria_totalamount");
             EntityReference a = Parent("contact");
             EntityReference b = Parent("contact");
             Guid ten = Child(a, 10m);
 
+            Fire("Create", ten, Retrieve(ten), null, Retrieve(ten));
+            Fire("Update", ten, Change(ten, "selroria_amount", 20m, out Entity amountImage), amountImage, Retrieve(ten));
             Fire("Update", ten, Change(ten, "selroria_accountid", b, out Entity preImage), preImage, Retrieve(ten));
             Fire("Delete", ten, Retrieve(ten).ToEntityReference(), Retrieve(ten), null);
 
