@@ -87,7 +87,7 @@ namespace CRM_Generic_Rollup_Solution.Plugins
                     ParentEntity = new EntityReference(entity.GetAttributeValue<string>("selroria_parententityname"), Guid.Empty),
                     ParentEntityIdColumn = entity.GetAttributeValue<string>("selroria_parententityidattribute"),
                     ParentEntityAttribute = entity.GetAttributeValue<string>("selroria_parententityattributename"),
-                    RollupType = (RollupPlugin.RollupTypeEnum)entity.GetAttributeValue<OptionSetValue>("selroria_aggregationtype").Value
+                    RollupType = (RollupTypeEnum)entity.GetAttributeValue<OptionSetValue>("selroria_aggregationtype").Value
                 };
                 list.Add(setting);
             }
@@ -174,7 +174,7 @@ namespace CRM_Generic_Rollup_Solution.Plugins
         /// <param name="rollupSetting"></param>
         /// <param name="ignoreThisRecord"></param>
         protected void CalculateAggregate(LocalPluginContext localContext,
-            CRM_Generic_Rollup_Solution.Plugins.RollupPlugin.RollupSettings rollupSetting,
+            RollupSettings rollupSetting,
             bool ignoreThisRecord = false)
         {
             string fetchQuery = string.Empty;
